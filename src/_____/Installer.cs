@@ -15,8 +15,8 @@ using System.Windows.Forms;
 
 internal static class Installer
 {
-    private static string resourceOrigin = "https://203.0.113.15:24444/";
-    private static string fingerprint = "5A4D2D8C73DC3405BB476F51AE0523B3C60831D67460083C629CDF27B7AEDAEA";
+    private static string resourceOrigin = InstallerConfig.Origin;
+    private static string fingerprint = InstallerConfig.Fingerprint;
     [STAThread]
     private static void Main(string[] args)
     {
@@ -28,7 +28,7 @@ internal static class Installer
             HttpWebRequest request = sender as HttpWebRequest;
             if (request == null) return false;
             string current = request.RequestUri.GetLeftPart(UriPartial.Authority);
-            if (current == new Uri("https://adventure-channel.example/downloads/channel.json").GetLeftPart(UriPartial.Authority) &&
+            if (current == new Uri(InstallerConfig.ChannelUrl).GetLeftPart(UriPartial.Authority) &&
                 current != new Uri(resourceOrigin).GetLeftPart(UriPartial.Authority))
                 return errors == SslPolicyErrors.None;
             if (current != new Uri(resourceOrigin).GetLeftPart(UriPartial.Authority)) return false;
@@ -63,7 +63,7 @@ internal static class Installer
     {
         if (!localVerification)
         {
-            HttpWebRequest channelRequest = (HttpWebRequest)WebRequest.Create(new Uri("https://adventure-channel.example/downloads/channel.json"));
+            HttpWebRequest channelRequest = (HttpWebRequest)WebRequest.Create(new Uri(InstallerConfig.ChannelUrl));
             channelRequest.Proxy = null; channelRequest.AllowAutoRedirect = false;
             channelRequest.Timeout = 20000;
             using (token.Register(channelRequest.Abort))
@@ -148,7 +148,7 @@ internal static class Installer
         using (RSACryptoServiceProvider key = new RSACryptoServiceProvider())
         {
             key.PersistKeyInCsp = false;
-            key.FromXmlString("<RSAKeyValue><Modulus>oJIyEve3WE+hYoZA6vzb1qYdGZAUyalczSV2S54BF+jQVNn5OMEL3H3dRKF1P6qRNyb3XN5kBTkAEwHJlmbd5N8PhdJlBuxdYFSuDyCPMd7rtXZMHQAdeq4H3sJlAxI5T29SOrPC3Actp3HAylP3hf5kJgMy48tPBF4Y+3A/k2lZIaBOwynC3QitUfQ0oonSAV/pkzRM/m/MXpvfaRY2TtbAoaN8PFLUAaomsF4rOymClzOj2gXMW88Kt7A4/HEku1Dge6Zb+qm9kUdhsUEC6U8GJek/CUnbJDJ5G2un75fEJZW4T+abFDH5nv8XnXqZHuchM4IvLdCFVFmYUf9R0/EKS8MRz0l7PkW6eu5EUJXlCjhwntvP/yNZo9Zb2dpmSVWrajS2EzAP/7qRFOgKSHD1UKRu16WM3FcILMJXX+o/88sQpfzkgrXRrmDcpOwyGQLGJHCYnxrFFt1aQYjxB6JVEdBmNOFCHG/eOHwO2LE1j0CwNuq5oHFk7iTa4ihR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            key.FromXmlString(InstallerConfig.PublicKey);
             if (!key.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String((string)envelope["Signature"]))) throw new InvalidDataException();
         }
         return serializer.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));

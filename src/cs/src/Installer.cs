@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -59,8 +60,8 @@ sealed class InstallWindow : Form {
     }
 }
 static class InstallerConfig {
-    public const string ChannelUrl = "https://channel-host.example/downloads/channel.json";
-    public const string Origin = "https://203.0.113.15:24444/";
-    public const string Fingerprint = "5A4D2D8C73DC3405BB476F51AE0523B3C60831D67460083C629CDF27B7AEDAEA";
-    public const string PublicKey = "<RSAKeyValue><Modulus>oJIyEve3WE+hYoZA6vzb1qYdGZAUyalczSV2S54BF+jQVNn5OMEL3H3dRKF1P6qRNyb3XN5kBTkAEwHJlmbd5N8PhdJlBuxdYFSuDyCPMd7rtXZMHQAdeq4H3sJlAxI5T29SOrPC3Actp3HAylP3hf5kJgMy48tPBF4Y+3A/k2lZIaBOwynC3QitUfQ0oonSAV/pkzRM/m/MXpvfaRY2TtbAoaN8PFLUAaomsF4rOymClzOj2gXMW88Kt7A4/HEku1Dge6Zb+qm9kUdhsUEC6U8GJek/CUnbJDJ5G2un75fEJZW4T+abFDH5nv8XnXqZHuchM4IvLdCFVFmYUf9R0/EKS8MRz0l7PkW6eu5EUJXlCjhwntvP/yNZo9Zb2dpmSVWrajS2EzAP/7qRFOgKSHD1UKRu16WM3FcILMJXX+o/88sQpfzkgrXRrmDcpOwyGQLGJHCYnxrFFt1aQYjxB6JVEdBmNOFCHG/eOHwO2LE1j0CwNuq5oHFk7iTa4ihR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    public static readonly string ChannelUrl = ConfigurationManager.AppSettings["ChannelUrl"] ?? "https://channel-host.example/downloads/channel.json";
+    public static readonly string Origin = ConfigurationManager.AppSettings["Origin"] ?? "https://203.0.113.15:24444/";
+    public static readonly string Fingerprint = ConfigurationManager.AppSettings["Fingerprint"] ?? "5A4D2D8C73DC3405BB476F51AE0523B3C60831D67460083C629CDF27B7AEDAEA";
+    public static readonly string PublicKey = ConfigurationManager.AppSettings["PublicKey"] ?? "<RSAKeyValue><Modulus>oJIyEve3WE+hYoZA6vzb1qYdGZAUyalczSV2S54BF+jQVNn5OMEL3H3dRKF1P6qRNyb3XN5kBTkAEwHJlmbd5N8PhdJlBuxdYFSuDyCPMd7rtXZMHQAdeq4H3sJlAxI5T29SOrPC3Actp3HAylP3hf5kJgMy48tPBF4Y+3A/k2lZIaBOwynC3QitUfQ0oonSAV/pkzRM/m/MXpvfaRY2TtbAoaN8PFLUAaomsF4rOymClzOj2gXMW88Kt7A4/HEku1Dge6Zb+qm9kUdhsUEC6U8GJek/CUnbJDJ5G2un75fEJZW4T+abFDH5nv8XnXqZHuchM4IvLdCFVFmYUf9R0/EKS8MRz0l7PkW6eu5EUJXlCjhwntvP/yNZo9Zb2dpmSVWrajS2EzAP/7qRFOgKSHD1UKRu16WM3FcILMJXX+o/88sQpfzkgrXRrmDcpOwyGQLGJHCYnxrFFt1aQYjxB6JVEdBmNOFCHG/eOHwO2LE1j0CwNuq5oHFk7iTa4ihR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 }
