@@ -23,6 +23,7 @@ public sealed class AdventureServer : IDisposable
     readonly string fingerprint;
     public readonly byte[] Archive;
     public readonly string Hash;
+    public long Resumed; // where the last download of launcher.zip began
 
     public AdventureServer(bool available = true, byte[] archive = null, RSA key = null, string fingerprint = null)
     {
@@ -87,7 +88,7 @@ public sealed class AdventureServer : IDisposable
                 Send(tls, "200 OK", "", Encoding.UTF8.GetBytes(Sign("{\"kind\":\"channel\",\"available\":" + (available ? "true" : "false") + ",\"origin\":\"https://localhost:24444/\",\"fingerprint\":\"" + fingerprint + "\"}")), 0);
             else if (path == "/bootstrap/current")
                 Send(tls, "200 OK", "", Encoding.UTF8.GetBytes(Sign("{\"kind\":\"bootstrap\",\"path\":\"" + zip + "\",\"sha256\":\"" + Hash + "\",\"length\":" + Archive.Length + "}")), 0);
-            else if (path == "/" + zip && from > 0)
+            else if (path == "/" + zip && (Resumed = from) > 0)
                 Send(tls, "206 Partial Content", "Content-Range: bytes " + from + "-" + (Archive.Length - 1) + "/" + Archive.Length + "\r\n", Archive, from);
             else if (path == "/" + zip) Send(tls, "200 OK", "", Archive, 0);
             else Send(tls, "404 Not Found", "", new byte[0], 0);
