@@ -1,13 +1,9 @@
 using System;
-using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 sealed class InstallWindow : Form {
