@@ -72,9 +72,9 @@ internal static class Installer
             {
                 var channel = VerifyDocument(await channelReader.ReadToEndAsync());
                 if ((string)channel["kind"] != "channel" || !(bool)channel["available"]) throw new InvalidOperationException("AdventureNotOpen");
-                Uri value = new Uri((string)channel["origin"]);
-                if (value.Scheme != "https" || value.UserInfo != "" || value.AbsolutePath != "/" || value.Query != "" || value.Fragment != "") throw new InvalidDataException();
-                resourceOrigin = value.AbsoluteUri;
+                Uri origin = new Uri((string)channel["origin"]);
+                if (origin.Scheme != "https" || origin.UserInfo != "" || origin.AbsolutePath != "/" || origin.Query != "" || origin.Fragment != "") throw new InvalidDataException();
+                resourceOrigin = origin.AbsoluteUri;
                 fingerprint = (string)channel["fingerprint"];
                 if (!(fingerprint.Length == 64)) throw new InvalidDataException();
             }
