@@ -76,7 +76,7 @@ internal static class Installer
                 if (origin.Scheme != "https" || origin.UserInfo != "" || origin.AbsolutePath != "/" || origin.Query != "" || origin.Fragment != "") throw new InvalidDataException();
                 resourceOrigin = origin.AbsoluteUri;
                 fingerprint = (string)channel["fingerprint"];
-                if (!(fingerprint.Length == 64)) throw new InvalidDataException();
+                if (fingerprint.Length != 64) throw new InvalidDataException();
             }
         }
         root = Path.GetFullPath(root); Directory.CreateDirectory(root);
